@@ -1,0 +1,13 @@
+namespace IxveLix.Speech;
+
+/// <summary>
+/// One labelled track of sample values.
+/// </summary>
+public sealed record AudioTrack(string Label, float[] Samples);
+
+public sealed record TranscribeOptions(string Languages = "auto", int Speakers = 0, string Prompt = "",
+                         bool Gpu = true, SpeechEngine Engine = SpeechEngine.Local);
+/// <summary>
+/// Done is the progress value for the stage with the given Name.
+/// </summary>
+public readonly record struct Stage(string Name, double Done);
