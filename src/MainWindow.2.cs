@@ -20,6 +20,8 @@ namespace IxveLix;
 
 public partial class MainWindow : Window
 {
+    async Task StartRecordingAsync() => throw new NotImplementedException();
+
     void ShowRecordBar(Meeting m)
     {
         // The bar is 56 high for the control row alone, and 150 when live captions are on, to make
@@ -208,7 +210,7 @@ public partial class MainWindow : Window
         if (dlg.ShowDialog(this) != true) return;
         if (!SpeechReady()) return;
         var m = new Meeting { Title = Path.GetFileNameWithoutExtension(dlg.FileNames[0]), Languages = "auto", Kind = MeetingKind.Requirements };
-        var past = StartDialog.Show(allowPast: true, draft: m);
+        var past = StartDialog.Show(import: true, template: m);
         if (past is null) return;
         SaveMeeting();
         m = past.Meeting;
@@ -249,6 +251,8 @@ public partial class MainWindow : Window
         return true;  // record anyway; transcribe later
     }
 
+    void TranscribeMeeting(Meeting m) => throw new NotImplementedException();
+
     private async Task TranscribeAsync(Meeting m, List<AudioTrack>? tracks = null)
     {
         if (!Allowed()) return;
@@ -277,7 +281,10 @@ public partial class MainWindow : Window
                     tracks = await Task.Run(() => m.Tracks.Select(t => new AudioTrack(t.Label, Library.LoadAudio(m, t.File))).ToList(), ct);
                 }
 
-                m.Transcript = await new TranscribePipeline(s).RunAsync(tracks, p, ct);
+                var options = new TranscribeOptions(m.Languages, m.Attendees.Count, Glossary.Prompt(s.Glossary), s.UseGpu, s.Engine);
+                (m.Transcript, m.Speakers) = await Transcriber.RunAsync(tracks, options, new Progress<Stage>(x => p.Report((x.Name, x.Done))), ct);
+                m.Engine = Cloud.Name(s.Engine);
+                Library.Save(m);
             }))
             return;
         status.Text = L.F("ถอดเสียงเสร็จ: {0} บรรทัด, {1} ผู้พูด, ใช้เวลา {2}", m.Transcript.Count, m.Speakers.Count, Meeting.Clock(sw.Elapsed.TotalSeconds));
@@ -310,6 +317,8 @@ public partial class MainWindow : Window
         }
         return key;
     }
+
+    void SummarizeMeeting(Meeting m) => throw new NotImplementedException();
 
     private async Task SummarizeAsync(Meeting m)
     {

@@ -63,6 +63,8 @@ public partial class MainWindow
 
     // ---- แก้คำที่ถอดผิดด้วย AI ---------------------------------------
 
+    void CorrectMeeting(Meeting m) => throw new NotImplementedException();
+
     async Task CorrectAsync(Meeting m)
     {
         if (m.Transcript.Count == 0 || Allowed() is false) return;
@@ -142,6 +144,8 @@ public partial class MainWindow
     /// </summary>
     static string Safe(string name) => new string(name.Select(c => Path.GetInvalidFileNameChars().Contains(c) ? '_' : c).ToArray()).Trim();
 
+    void Export(Meeting m) => throw new NotImplementedException();
+
     void ExportWord(Meeting m, bool transcript)
     {
         if (m.Minutes == null)
@@ -196,6 +200,8 @@ public partial class MainWindow
 
     // ---- ส่งเข้า Odoo -----------------------------------------------
 
+    void SendMeeting(Meeting m) => throw new NotImplementedException();
+
     async Task SendToOdooAsync(Meeting m)
     {
         if (m.Minutes == null) return;
@@ -249,12 +255,12 @@ public partial class MainWindow
                 Margin = new Thickness(0, 8, 0, 0),
             });
 
-            OdooProject? project = null;
+            OdooRecord? project = null;
             actions.Children.Add(Ui.DialogButton(L.T("ส่ง"), true, (_, _) =>
             {
                 // This is null when no project is selected, and it is passed on to UpsertAsync
                 // unchanged.
-                project = found.SelectedItem as OdooProject;
+                project = found.SelectedItem as OdooRecord;
                 w.DialogResult = true;
             }, "OdooSend"));
             actions.Children.Add(Ui.DialogButton(L.T("ยกเลิก"), false, (_, _) => w.Close()));
@@ -285,6 +291,7 @@ public partial class MainWindow
         finally { c.Dispose(); }
     }
 
+    Task Find(OdooClient client, TextBox term, ListBox results) => throw new NotImplementedException();
 
     List<Meeting>? PickMeetings(string title, out string scope)
     {

@@ -252,4 +252,10 @@ public partial class MainWindow
         bar.Children.Add(Ui.DialogButton(L.T("ปิด"), true, (_, _) => dialog.Close()));
         dialog.ShowDialog();
     }
+
+    private void ExportProjectWord(string scope, List<Meeting> meetings, List<Meeting> withMinutes) => throw new NotImplementedException();
+
+    private void ExportProjectExcel(string scope, List<Meeting> meetings, List<Meeting> withMinutes, List<(Meeting m, Requirement r)> register) => throw new NotImplementedException();
+
+    private Task GenerateCasesAsync(string scope, List<(Meeting m, Requirement r)> register, Window owner) => throw new NotImplementedException();
 }

@@ -11,6 +11,7 @@ using IxveLix.Meetings;
 using IxveLix.Recording;
 using IxveLix.Speech;
 using IxveLix.Views;
+using License = IxveLix.Licensing.License;
 
 namespace IxveLix;
 
@@ -106,7 +107,7 @@ public partial class MainWindow : Window
             try { await License.CheckForUpdateAsync(); }
             finally { updateButton.IsEnabled = true; }
             ShowLicense();
-            if (License.Newer == null) { Ui.Info(L.F("ใช้เวอร์ชันล่าสุดอยู่แล้ว ({0}) — หรือติดต่อ vendor.example ไม่ได้", App.Version), this); return; }
+            if (License.Newer == null) { Ui.Info(L.F("ใช้เวอร์ชันล่าสุดอยู่แล้ว ({0}) — หรือติดต่อ garnotra.example ไม่ได้", App.Version), this); return; }
         }
         // This is re-read after the check, and `updating` guards against a second click while a
         // download is still running.
@@ -116,7 +117,7 @@ public partial class MainWindow : Window
         var kind = Updater.Installed();
         // With no recognised install, the installer cannot be run in place, so the download page
         // is opened instead.
-        if (kind == InstallKind.Unknown) { License.OpenUrl("https://vendor.example/software/meeting"); return; }       // portable copy
+        if (kind == InstallKind.None) { License.OpenUrl("https://vendor.example/software/meeting"); return; }       // portable copy
 
         if (!Ui.Confirm(L.F("อัปเดตเป็นเวอร์ชัน {0}?\n\nโปรแกรมจะปิดตัวเอง ติดตั้งเวอร์ชันใหม่ แล้วเปิดขึ้นมาใหม่",
                             update.Version) + (update.Notes.Length > 0 ? L.F("\n\nมีอะไรใหม่:\n{0}", update.Notes) : ""), this)) return;
@@ -219,10 +220,10 @@ public partial class MainWindow : Window
         facts.Children.Add(new TextBlock { Text = $"{m.Started:d MMM yyyy HH:mm} • {Meeting.Clock(m.Seconds)}", VerticalAlignment = VerticalAlignment.Center, Margin = new(0, 0, 16, 4) });
         // Changing the customer clears ProjectId so that a project id from the previous customer
         // is not reused when sending.
-        Fact(L.T("ลูกค้า"), m.Customer, v => { m.Customer = v; m.ProjectId = 0; }, 170);
+        Fact(L.T("ลูกค้า"), m.Customer, v => { m.Customer = v; m.Odoo?.ProjectId = 0; }, 170);
         Fact(L.T("โปรเจกต์"), m.Project, v => m.Project = v, 170);
         var kind = Choices.Kinds(m.Kind); kind.Width = 150; kind.Margin = new(0, 0, 14, 4);
-        kind.SelectionChanged += (_, _) => { if (meeting != null) { meeting.Kind = ((KeyValuePair<string, string>)kind.SelectedItem).Key; Changed(); } };
+        kind.SelectionChanged += (_, _) => { if (meeting != null) { meeting.Kind = Choices.Value(kind, meeting.Kind); Changed(); } };
         facts.Children.Add(kind);
         root.Children.Add(facts);
 
@@ -401,4 +402,12 @@ public partial class MainWindow : Window
                 && tabs?.SelectedIndex == 0) transcriptList.ScrollIntoView(current);
         }
     }
+
+    UIElement TranscriptView(Meeting m) => throw new NotImplementedException();
+
+    UIElement MinutesView(Meeting m) => throw new NotImplementedException();
+
+    UIElement ActionsView(Meeting m) => throw new NotImplementedException();
+
+    UIElement RequirementsView(Meeting m) => throw new NotImplementedException();
 }

@@ -9,15 +9,12 @@ using System.Diagnostics;
 using System.Runtime.InteropServices;
 using System.Windows.Automation;
 using Button = System.Windows.Controls.Button;
-using IxveLix.Extraction;
 using IxveLix.Licensing;
 using IxveLix.Meetings;
 using IxveLix.Recording;
-using IxveLix.Reporting;
 using WinClip = System.Windows.Clipboard;
 using System.Windows.Media.Imaging;
 using IxveLix.Speech;
-using IxveLix.Speech.WhisperNet;
 using MessageBox = System.Windows.MessageBox;
 using License = IxveLix.Licensing.License;
 
@@ -406,4 +403,12 @@ public partial class MainWindow : Window
     private Meeting? recording;                //  การประชุมที่กำลังอัด
     private LiveCaptions? live;
     private DispatcherTimer? recordTimer;
+
+    /// <summary>One row of the transcript list.</summary>
+    private sealed class Line
+    {
+        public Utterance Utterance => throw new NotImplementedException();
+        public void Refresh() => throw new NotImplementedException();
+        public void SetPlaying(bool playing) => throw new NotImplementedException();
+    }
 }

@@ -155,6 +155,8 @@ static class Ui {
         return b;
     }
 
+    public static Button SecondaryButton(string text, RoutedEventHandler click) => DialogButton(text, false, click);
+
     public static TextBlock Label(string text) => new() {
         Text = text,
         Style = (Style)Application.Current.Resources["Label"],

@@ -20,7 +20,7 @@ internal static class WordExport
     #region paragraphs
 
     static Paragraph Para(string text, bool bold, int size, int before, int after,
-        string? color, int indent = 0)
+        string? color = null, int indent = 0)
     {
         // Setting all four font slots, plus complex-script bold and size, is needed so Thai text
         // (complex script) gets the same font, weight and size as Latin text.

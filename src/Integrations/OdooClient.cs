@@ -200,6 +200,8 @@ sealed class OdooClient : IDisposable
         return new OdooResult(0, $"{BaseUrl}/odoo/action-project.act_project_project_2_project_task_all?active_id={project}", "", made, 0, false);
     }
 
+    public Task<OdooResult> UpsertAsync(Meeting m, OdooRecord? project, bool tasks, CancellationToken ct) => throw new NotImplementedException();
+
     public async Task<int> CreateAsync(string model, JsonObject values, CancellationToken ct = default)
     {
         var r = await Execute(model, "create", new JsonArray { values }, null, ct);

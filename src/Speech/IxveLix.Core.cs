@@ -11,3 +11,6 @@ public sealed record TranscribeOptions(string Languages = "auto", int Speakers =
 /// Done is the progress value for the stage with the given Name.
 /// </summary>
 public readonly record struct Stage(string Name, double Done);
+
+/// <summary>A stretch of one voice, from diarization; seconds.</summary>
+public sealed record Turn(double Start, double End, int Speaker);

@@ -120,7 +120,7 @@ sealed class LiveCaptions : IAsyncDisposable
                     // padded with silence to a full window.
                     normalized = [.. normalized, .. new float[17600 - normalized.Length]];
                 }
-                List<Recognized> results = await recognizer.RecognizeAsync(normalized, token: stop.Token);
+                List<Recognized> results = await recognizer.RecognizeAsync(normalized, null, stop.Token);
                 foreach (Recognized result in results)
                 {
                     string text = Transcriber.Clean(result.Text);

@@ -46,7 +46,7 @@ internal static class Transcriber
                     {
                         Id = id, Track = ti,
                         Side = tracks.Count > 1
-                            ? (ti == 0 ? Side.Local : Side.Remote) : Side.Unknown,
+                            ? (ti == 0 ? Side.Us : Side.Customer) : Side.Unknown,
                     });
                 }
                 return id;

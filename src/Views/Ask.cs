@@ -5,7 +5,7 @@ using IxveLix.Meetings;
 
 namespace IxveLix.Views;
 
-sealed record StartChoice(Meeting Meeting, string Mic, bool System, bool Live);
+sealed record StartChoice(Meeting Meeting, string? Mic, bool System, bool Live);
 
 static class Ask {
     /// <summary>
