@@ -261,6 +261,7 @@ public partial class MainWindow
                 // This is null when no project is selected, and it is passed on to UpsertAsync
                 // unchanged.
                 project = found.SelectedItem as OdooRecord;
+                if (project == null && !Ui.Confirm(L.T("ไม่ได้เลือกโปรเจกต์ — ส่งโดยไม่ผูกกับโปรเจกต์ (ไม่สร้างงาน)?"), w)) return;
                 w.DialogResult = true;
             }, "OdooSend"));
             actions.Children.Add(Ui.DialogButton(L.T("ยกเลิก"), false, (_, _) => w.Close()));
@@ -273,9 +274,10 @@ public partial class MainWindow
             // ---- ส่ง -----------------------------------------------
             OdooResult? result = null;
             if (await RunAsync(L.T("กำลังส่งเข้า Odoo…"), async (ct, _) =>
-                result = await c.UpsertAsync(m, project, tasks.IsChecked == true, ct)) is false || result == null)
+                result = await c.UpsertAsync(m, project, tasks.IsChecked == true && project != null, ct)) is false || result == null)
                 return;
 
+            Library.Save(m);
             RefreshList();
             ShowMeeting(m);
 
@@ -291,7 +293,24 @@ public partial class MainWindow
         finally { c.Dispose(); }
     }
 
-    Task Find(OdooClient client, TextBox term, ListBox results) => throw new NotImplementedException();
+    /// <summary>
+    /// Lists the Odoo projects whose name matches the box, by name, and selects the one named
+    /// exactly. A result that comes back after the text has changed is dropped: the newer search
+    /// fills the list.
+    /// </summary>
+    async Task Find(OdooClient client, TextBox term, ListBox results)
+    {
+        var text = term.Text.Trim();
+        try
+        {
+            var found = await client.FindAsync("project.project", text);
+            if (term.Text.Trim() != text) return;
+            results.DisplayMemberPath = nameof(OdooRecord.Name);
+            results.ItemsSource = found;
+            results.SelectedItem = found.FirstOrDefault(p => string.Equals(p.Name, text, StringComparison.CurrentCultureIgnoreCase));
+        }
+        catch (Exception ex) { Log.Error("find Odoo projects", ex); }
+    }
 
     List<Meeting>? PickMeetings(string title, out string scope)
     {

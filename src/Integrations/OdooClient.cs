@@ -200,7 +200,19 @@ sealed class OdooClient : IDisposable
         return new OdooResult(0, $"{BaseUrl}/odoo/action-project.act_project_project_2_project_task_all?active_id={project}", "", made, 0, false);
     }
 
-    public Task<OdooResult> UpsertAsync(Meeting m, OdooRecord? project, bool tasks, CancellationToken ct) => throw new NotImplementedException();
+    /// <summary>
+    /// Sends the minutes with the project's customer as partner, and records in the meeting where
+    /// they went. Sending again updates the same record: the payload carries the meeting's id, and
+    /// actions that already have a task get none.
+    /// </summary>
+    public async Task<OdooResult> UpsertAsync(Meeting m, OdooRecord? project, bool tasks, CancellationToken ct)
+    {
+        var partner = project != null ? await ProjectCustomerAsync(project.Id, ct) : null;
+        var r = await SendAsync(m, project?.Id ?? 0, partner?.Id ?? 0, tasks, ct);
+        m.Odoo = new OdooLink { Sent = DateTime.Now, ProjectId = project?.Id ?? 0, ProjectName = project?.Name ?? "",
+            MeetingId = r.MeetingId, Url = r.Url };
+        return r;
+    }
 
     public async Task<int> CreateAsync(string model, JsonObject values, CancellationToken ct = default)
     {
