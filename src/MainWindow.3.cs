@@ -294,9 +294,8 @@ public partial class MainWindow
     }
 
     /// <summary>
-    /// Lists the Odoo projects whose name matches the box, by name, and selects the one named
-    /// exactly. A result that comes back after the text has changed is dropped: the newer search
-    /// fills the list.
+    /// Lists the Odoo projects whose name matches the box, by name. A result that comes back after
+    /// the text has changed is dropped: the newer search fills the list.
     /// </summary>
     async Task Find(OdooClient client, TextBox term, ListBox results)
     {
@@ -307,7 +306,6 @@ public partial class MainWindow
             if (term.Text.Trim() != text) return;
             results.DisplayMemberPath = nameof(OdooRecord.Name);
             results.ItemsSource = found;
-            results.SelectedItem = found.FirstOrDefault(p => string.Equals(p.Name, text, StringComparison.CurrentCultureIgnoreCase));
         }
         catch (Exception ex) { Log.Error("find Odoo projects", ex); }
     }
