@@ -20,7 +20,40 @@ namespace IxveLix;
 
 public partial class MainWindow : Window
 {
-    async Task StartRecordingAsync() => throw new NotImplementedException();
+    async Task StartRecordingAsync()
+    {
+        if (Busy || !Allowed() || !SpeechReady()) return;
+        var choice = StartDialog.Show(import: false, template: meeting);
+        if (choice is null) return;
+        SaveMeeting();
+        var m = choice.Meeting;
+        Library.Save(m);
+        List<ISoundSource> sources = [WasapiSource.Microphone(choice.Mic)];
+        if (choice.System) sources.Add(WasapiSource.Computer());
+        // Live captions load their model off the UI thread, before the devices open, so the
+        // recorder can feed them from its first chunk.
+        var s = Settings.Current;
+        var captions = choice.Live && Models.Ready
+            ? await Task.Run(() => new LiveCaptions(sources.Count, m.Languages, Glossary.Prompt(s.Glossary), s.UseGpu))
+            : null;
+        try { recorder = new Recorder(m.Id, sources, captions == null ? null : captions.Feed); }
+        catch (Exception ex)
+        {
+            // The recorder has closed its devices and removed its files; the captions and the
+            // meeting, which has no audio, go too.
+            Log.Error("start recording", ex);
+            if (captions != null) await captions.DisposeAsync();
+            Library.Delete(m.Id);
+            var error = new UserException(L.T("เริ่มอัดเสียงไม่ได้ — ตรวจว่าเสียบไมโครโฟนและอนุญาตให้แอปใช้ไมโครโฟนใน Windows แล้ว"));
+            status.Text = error.Message;
+            Ui.Warn(error, this);
+            return;
+        }
+        recording = m;
+        live = captions;
+        ShowRecordBar(m);
+        status.Text = L.T("กำลังอัด — Ctrl+M มาร์กจุดสำคัญ");
+    }
 
     void ShowRecordBar(Meeting m)
     {
