@@ -149,10 +149,11 @@ public class TranscriptionTests
         }
         Assert.Equal(Ggml.MelFilters(80), Ggml.ReadMelFilters(bin));
 
-        using var recognizer = new Recognizer("th", "", false, thaiModel: bin);
         var second = new float[16000];
         Tone(second, 0, 1, 440, 0.3f);
-        await recognizer.RecognizeAsync(second, "th", default);
+        using (var recognizer = new Recognizer("th", "", false, thaiModel: bin))
+            await recognizer.RecognizeAsync(second, "th", default);
+        Directory.Delete(folder, true);
     }
 
     [Fact]
