@@ -251,7 +251,7 @@ public partial class MainWindow : Window
         return true;  // record anyway; transcribe later
     }
 
-    void TranscribeMeeting(Meeting m) => throw new NotImplementedException();
+    async void TranscribeMeeting(Meeting m) => await TranscribeAsync(m);
 
     private async Task TranscribeAsync(Meeting m, List<AudioTrack>? tracks = null)
     {
@@ -318,7 +318,7 @@ public partial class MainWindow : Window
         return key;
     }
 
-    void SummarizeMeeting(Meeting m) => throw new NotImplementedException();
+    async void SummarizeMeeting(Meeting m) => await SummarizeAsync(m);
 
     private async Task SummarizeAsync(Meeting m)
     {

@@ -63,7 +63,7 @@ public partial class MainWindow
 
     // ---- แก้คำที่ถอดผิดด้วย AI ---------------------------------------
 
-    void CorrectMeeting(Meeting m) => throw new NotImplementedException();
+    async void CorrectMeeting(Meeting m) => await CorrectAsync(m);
 
     async Task CorrectAsync(Meeting m)
     {
@@ -144,7 +144,14 @@ public partial class MainWindow
     /// </summary>
     static string Safe(string name) => new string(name.Select(c => Path.GetInvalidFileNameChars().Contains(c) ? '_' : c).ToArray()).Trim();
 
-    void Export(Meeting m) => throw new NotImplementedException();
+    /// <summary>The export menu, dropped under the button that opens it.</summary>
+    void Export(Meeting m, FrameworkElement target) => Ui.DropDown(target,
+        Ui.Item(L.T("รายงานการประชุม (Word)…"), () => ExportWord(m, false)),
+        Ui.Item(L.T("รายงาน + ข้อความถอดเสียง (Word)…"), () => ExportWord(m, true)),
+        Ui.Item(L.T("Fit-Gap และงานที่ต้องทำ (Excel)…"), () => ExportExcel([m])),
+        Ui.Item(L.T("ข้อความถอดเสียง (.txt)…"), () => ExportTranscript(m)),
+        new Separator(),
+        Ui.Item(L.T("คัดลอกสรุปเป็นข้อความ (LINE, อีเมล)"), () => CopyText(m)));
 
     void ExportWord(Meeting m, bool transcript)
     {
@@ -200,7 +207,7 @@ public partial class MainWindow
 
     // ---- ส่งเข้า Odoo -----------------------------------------------
 
-    void SendMeeting(Meeting m) => throw new NotImplementedException();
+    async void SendMeeting(Meeting m) => await SendToOdooAsync(m);
 
     async Task SendToOdooAsync(Meeting m)
     {

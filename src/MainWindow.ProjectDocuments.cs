@@ -253,9 +253,62 @@ public partial class MainWindow
         dialog.ShowDialog();
     }
 
-    private void ExportProjectWord(string scope, List<Meeting> meetings, List<Meeting> withMinutes) => throw new NotImplementedException();
+    /// <summary>
+    /// The BRD takes every requirement with its meeting; it keeps the latest version of each code
+    /// itself and counts the meetings they came from.
+    /// </summary>
+    private void ExportProjectWord(string scope, List<Meeting> meetings, List<Meeting> withMinutes)
+    {
+        var path = this.SaveAs("BRD " + scope, "Word|*.docx", ".docx");
+        if (path == null)
+        {
+            return;
+        }
 
-    private void ExportProjectExcel(string scope, List<Meeting> meetings, List<Meeting> withMinutes, List<(Meeting m, Requirement r)> register) => throw new NotImplementedException();
+        this.Run(() => WordExport.Brd(scope, [.. withMinutes.SelectMany(m => m.Minutes!.Requirements.Select(r => (m, r)))], path), path);
+    }
 
-    private Task GenerateCasesAsync(string scope, List<(Meeting m, Requirement r)> register, Window owner) => throw new NotImplementedException();
+    private void ExportProjectExcel(string scope, List<Meeting> meetings, List<Meeting> withMinutes, List<(Meeting m, Requirement r)> register)
+    {
+        var path = this.SaveAs("Fit-Gap " + scope, "Excel|*.xlsx", ".xlsx");
+        if (path == null)
+        {
+            return;
+        }
+
+        this.Run(() => ExcelExport.Minutes(meetings, path), path);
+    }
+
+    /// <summary>
+    /// The file is chosen before the AI is asked, so a long generation is never thrown away at the
+    /// save dialog.
+    /// </summary>
+    private async Task GenerateCasesAsync(string scope, List<(Meeting m, Requirement r)> register, Window owner)
+    {
+        if (register.Count == 0)
+        {
+            Ui.Info(L.T("ยังไม่มี requirement ในการประชุมที่เลือก"), owner);
+            return;
+        }
+
+        if (this.AiKey() is not { } key)
+        {
+            return;
+        }
+
+        var path = this.SaveAs("UAT " + scope, "Excel|*.xlsx", ".xlsx");
+        if (path == null)
+        {
+            return;
+        }
+
+        var cases = new List<TestCase>();
+        if (!await this.RunAsync(L.T("AI กำลังเขียน test case…"), async (ct, _) =>
+            cases = await new Writer(key, Settings.Current.AiModel).TestCasesAsync([.. register.Select(x => x.r)], L.English ? "en" : "th", ct)))
+        {
+            return;
+        }
+
+        this.Run(() => ExcelExport.TestCases(cases, path), path);
+    }
 }

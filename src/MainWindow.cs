@@ -4,8 +4,10 @@ using System.Windows.Automation;
 using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
+using System.Windows.Markup;
 using System.Windows.Threading;
 using DocumentFormat.OpenXml.Packaging;
+using IxveLix.Export;
 using IxveLix.Licensing;
 using IxveLix.Meetings;
 using IxveLix.Recording;
@@ -249,7 +251,7 @@ public partial class MainWindow : Window
 
         tools.Children.Add(Ui.VLine());
         var export = Ui.Tool("\uEDE1", L.T("ส่งออก"), L.T("Word, Excel, ข้อความ"), (_, _) => { }, "Export");
-        export.Click += (_, _) => Export(m);
+        export.Click += (_, _) => Export(m, export);
         tools.Children.Add(export);
 
         var send = new Button { Style = Ui.Style("BaseButton"),
@@ -310,12 +312,18 @@ public partial class MainWindow : Window
 
     // ---- playback: listen while reviewing the transcript -------------------
 
-    /// <summary>Play buttons and the click-to-seek slider; <c>null</c> when there is no audio.</summary>
-    UIElement? PlayerBar(Meeting m)
+    /// <summary>Play buttons and the click-to-seek slider; a muted line when there is no audio.</summary>
+    UIElement PlayerBar(Meeting m)
     {
-        // The bar is left out entirely when no track has audio, for example after the retention
-        // cleanup has removed the files.
-        if (!m.Tracks.Any(t => t.File.Length > 0)) return null;
+        // With no audio on any track, the line tells a meeting that never had a recording from one
+        // whose files the retention cleanup has removed.
+        if (!m.Tracks.Any(t => t.File.Length > 0))
+        {
+            var none = new TextBlock { Text = m.Tracks.Count == 0 ? L.T("ไม่มีไฟล์เสียง") : L.T("ไม่มีไฟล์เสียงของการประชุมนี้แล้ว"),
+                Foreground = Ui.Res("MutedBrush"), Margin = new(16, 6, 16, 0) };
+            DockPanel.SetDock(none, Dock.Top);
+            return none;
+        }
 
         var bar = new DockPanel { Margin = new(16, 6, 16, 0), Height = 34 };
         playButton = new Button { Style = Ui.Style("ToolButton"), Content = Ui.Glyph("\uE768", 16), ToolTip = L.T("เล่น/หยุด (Space)") };
@@ -403,11 +411,185 @@ public partial class MainWindow : Window
         }
     }
 
-    UIElement TranscriptView(Meeting m) => throw new NotImplementedException();
+    // ---- the tabs: transcript, minutes, actions, requirements ----------------
 
-    UIElement MinutesView(Meeting m) => throw new NotImplementedException();
+    /// <summary>
+    /// One row per utterance. The time plays from that line, the speaker renames that voice
+    /// everywhere, and an edited text is kept as edited.
+    /// </summary>
+    UIElement TranscriptView(Meeting m)
+    {
+        lines.Clear();
+        highlighted = null;
+        transcriptList = null;
+        if (m.Transcript.Count == 0) return Empty(L.T("ยังไม่ได้ถอดเสียง — กด \"ถอดเสียง\""));
 
-    UIElement ActionsView(Meeting m) => throw new NotImplementedException();
+        foreach (var u in m.Transcript) lines.Add(new Line(this, m, u));
+        transcriptList = new ListBox
+        {
+            ItemsSource = lines, ItemTemplate = (DataTemplate)XamlReader.Parse(LineTemplate),
+            BorderThickness = new(0), HorizontalContentAlignment = HorizontalAlignment.Stretch,
+        };
+        ScrollViewer.SetHorizontalScrollBarVisibility(transcriptList, ScrollBarVisibility.Disabled);
+        AutomationProperties.SetAutomationId(transcriptList, "Transcript");
+        // One handler serves the buttons of every row; the template tells them apart by Tag.
+        transcriptList.AddHandler(Button.ClickEvent, new RoutedEventHandler((_, e) =>
+        {
+            if (e.OriginalSource is not Button { DataContext: Line line } b) return;
+            if ("play".Equals(b.Tag)) PlayAt(line.Utterance.Start);
+            else if ("who".Equals(b.Tag)) Rename(m, line);
+        }));
+        return transcriptList;
+    }
 
-    UIElement RequirementsView(Meeting m) => throw new NotImplementedException();
+    /// <summary>The name is the speaker's, so it shows on every line that voice said.</summary>
+    void Rename(Meeting m, Line line)
+    {
+        if (m.Speakers.FirstOrDefault(s => s.Id == line.Utterance.Speaker) is not { } speaker) return;
+        var name = Ask.Text(L.T("ชื่อผู้พูด"), L.F("ชื่อของ \"{0}\" (ใช้กับทุกบรรทัดที่คนนี้พูด)", line.Who), speaker.Name);
+        if (name == null) return;
+        speaker.Name = name.Trim();
+        Changed();
+        foreach (var l in lines) l.Refresh();
+    }
+
+    /// <summary>The minutes as plain boxes: lists one item per line, topics as "# topic" then "- point".</summary>
+    UIElement MinutesView(Meeting m)
+    {
+        if (m.Minutes is not { } mn) return Empty(L.T("ยังไม่มีสรุป — กด \"สรุปด้วย AI\" (ใช้ Claude กับ API key ของคุณ)"));
+
+        var panel = new StackPanel { Margin = new(4, 8, 12, 12) };
+        panel.Children.Add(new TextBlock { Text = L.F("สรุปโดย {0} เมื่อ {1:d MMM yyyy HH:mm} — ตรวจทานก่อนส่งลูกค้าทุกครั้ง", mn.Model, mn.Written),
+            Foreground = Ui.Res("MutedBrush"), FontSize = 12, TextWrapping = TextWrapping.Wrap });
+        Box(L.T("สรุป"), mn.Summary, 120, v => mn.Summary = v.Trim());
+        Box(L.T("วาระการประชุม (บรรทัดละข้อ)"), string.Join("\n", mn.Agenda), 90, v => mn.Agenda = ToLines(v));
+        Box(L.T("เรื่องที่หารือ (# หัวข้อ แล้ว - ประเด็น)"),
+            string.Join("\n", mn.Topics.SelectMany(t => t.Points.Select(p => "- " + p).Prepend("# " + t.Title))), 200,
+            v => mn.Topics = Topics(v, mn.Topics));
+        // A decision keeps the times of the decision that stood on its line before the edit.
+        Box(L.T("มติที่ประชุม"), string.Join("\n", mn.Decisions.Select(d => d.Text)), 110,
+            v => mn.Decisions = [.. ToLines(v).Select((t, i) => new Decision { Text = t, Refs = i < mn.Decisions.Count ? mn.Decisions[i].Refs : [] })]);
+        Box(L.T("ความเสี่ยงและข้อควรระวัง (บรรทัดละข้อ)"), string.Join("\n", mn.Risks), 80, v => mn.Risks = ToLines(v));
+        Box(L.T("การประชุมครั้งต่อไป"), mn.NextMeeting, 0, v => mn.NextMeeting = v.Trim());
+        return new ScrollViewer { Content = panel, VerticalScrollBarVisibility = ScrollBarVisibility.Auto };
+
+        void Box(string label, string text, double height, Action<string> set)
+        {
+            panel.Children.Add(Ui.Label(label));
+            panel.Children.Add(Edit(text, set, height));
+        }
+    }
+
+    /// <summary>
+    /// "# " lines start a topic and the lines under them are its points. A topic keeps the times
+    /// of the topic that stood in its place before the edit.
+    /// </summary>
+    static List<Topic> Topics(string text, List<Topic> old)
+    {
+        var topics = new List<Topic>();
+        foreach (var line in text.Split('\n').Select(x => x.Trim()).Where(x => x.Length > 0))
+            if (line.StartsWith('#') || topics.Count == 0)
+                topics.Add(new Topic { Title = line.TrimStart('#', ' '), Refs = topics.Count < old.Count ? old[topics.Count].Refs : [] });
+            else
+                topics[^1].Points.Add(line.TrimStart('•', '-', ' '));
+        return topics;
+    }
+
+    UIElement ActionsView(Meeting m)
+    {
+        if (m.Minutes is not { } mn) return Empty(L.T("ยังไม่มีสรุป — กด \"สรุปด้วย AI\" (ใช้ Claude กับ API key ของคุณ)"));
+
+        double[] widths = [0, 160, 130, 150, 100];
+        var panel = new StackPanel { Margin = new(4, 8, 12, 12) };
+        panel.Children.Add(Row(widths, Ui.Label(L.T("งาน")), Ui.Label(L.T("ผู้รับผิดชอบ")), Ui.Label(L.T("ฝ่าย")),
+            Ui.Label(L.T("กำหนดเสร็จ (ปี-เดือน-วัน)")), Ui.Label(L.T("ความสำคัญ"))));
+        foreach (var a in mn.Actions)
+        {
+            var due = new TextBox { Style = Ui.Style("Field"), Text = a.Due };
+            // Only a year-month-day date or nothing is kept, since Odoo takes the due date as it
+            // is; anything else goes back to the last date kept.
+            due.LostFocus += (_, _) =>
+            {
+                var v = due.Text.Trim();
+                if (v != a.Due && (v.Length == 0 || DateOnly.TryParseExact(v, "yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture,
+                        System.Globalization.DateTimeStyles.None, out _)))
+                { a.Due = v; Changed(); }
+                due.Text = a.Due;
+            };
+            panel.Children.Add(Row(widths, Edit(a.Task, v => a.Task = v.Trim(), 0, true), Edit(a.Owner, v => a.Owner = v.Trim()),
+                Choose(a.Side, s => s == Side.Unknown ? L.T("ไม่ระบุฝ่าย") : Words.Of(s), v => a.Side = v), due, Choose(a.Priority, Words.Of, v => a.Priority = v)));
+        }
+        return new ScrollViewer { Content = panel, VerticalScrollBarVisibility = ScrollBarVisibility.Auto };
+    }
+
+    UIElement RequirementsView(Meeting m)
+    {
+        if (m.Minutes is not { } mn) return Empty(L.T("ยังไม่มีสรุป — กด \"สรุปด้วย AI\" (ใช้ Claude กับ API key ของคุณ)"));
+
+        double[] widths = [80, 100, 150, 0, 0, 130, 90, 70];
+        var panel = new StackPanel { Margin = new(4, 8, 12, 12) };
+        panel.Children.Add(Row(widths, Ui.Label(L.T("รหัส")), Ui.Label(L.T("สถานะ")), Ui.Label(L.T("ด้าน / แอป Odoo")),
+            Ui.Label(L.T("ความต้องการ")), Ui.Label(L.T("ที่ต้องการ (To-Be)")), Ui.Label(L.T("ประเภท")), Ui.Label(L.T("ความสำคัญ")),
+            Ui.Label(L.T("ฟอร์ม/รายงาน"))));
+        foreach (var r in mn.Requirements)
+        {
+            var where = new StackPanel();
+            where.Children.Add(Edit(r.Area, v => r.Area = v.Trim()));
+            where.Children.Add(Edit(r.OdooApp, v => r.OdooApp = v.Trim()));
+            var report = new CheckBox { IsChecked = r.IsReport, Margin = new(0, 8, 0, 0) };
+            report.Click += (_, _) => { r.IsReport = report.IsChecked == true; Changed(); };
+            panel.Children.Add(Row(widths, Edit(r.Code, v => r.Code = v.Trim()), Choose(r.Status, Words.Of, v => r.Status = v), where,
+                Edit(r.Title, v => r.Title = v.Trim(), 0, true), Edit(r.ToBe, v => r.ToBe = v.Trim(), 60),
+                Choose(r.Fit, Words.Of, v => r.Fit = v), Choose(r.Priority, Words.Of, v => r.Priority = v), report));
+        }
+        return new ScrollViewer { Content = panel, VerticalScrollBarVisibility = ScrollBarVisibility.Auto };
+    }
+
+    /// <summary>The muted line a tab shows while it has nothing yet.</summary>
+    UIElement Empty(string text) =>
+        new TextBlock { Text = text, Foreground = Ui.Res("MutedBrush"), TextWrapping = TextWrapping.Wrap, Margin = new(8, 16, 8, 0) };
+
+    /// <summary>
+    /// A box whose every edit is written through <paramref name="set"/> and saved. A height above
+    /// 0 takes several lines; wrap alone wraps one long line.
+    /// </summary>
+    TextBox Edit(string text, Action<string> set, double height = 0, bool wrap = false)
+    {
+        var box = new TextBox { Style = Ui.Style("Field"), Text = text, Margin = new(0, 0, 0, 4) };
+        if (height > 0)
+        {
+            box.AcceptsReturn = true; box.Height = height;
+            box.VerticalContentAlignment = VerticalAlignment.Top; box.VerticalScrollBarVisibility = ScrollBarVisibility.Auto;
+        }
+        if (height > 0 || wrap) box.TextWrapping = TextWrapping.Wrap;
+        // As in the header, the null check skips the TextChanged raised while the page is torn down.
+        box.TextChanged += (_, _) => { if (meeting != null) { set(box.Text); Changed(); } };
+        return box;
+    }
+
+    /// <summary>Every value of an enum, in words; the choice is written through <paramref name="set"/> and saved.</summary>
+    ComboBox Choose<T>(T selected, Func<T, string> words, Action<T> set) where T : struct, Enum
+    {
+        var combo = new ComboBox { Height = 30, VerticalContentAlignment = VerticalAlignment.Center };
+        foreach (var v in Enum.GetValues<T>())
+            combo.Items.Add(new ComboBoxItem { Content = words(v), Tag = v, IsSelected = v.Equals(selected) });
+        combo.SelectionChanged += (_, _) => { if (meeting != null) { set(Choices.Value(combo, selected)); Changed(); } };
+        return combo;
+    }
+
+    /// <summary>One row of an edit table; a width of 0 shares what is left of the line.</summary>
+    static Grid Row(double[] widths, params FrameworkElement[] cells)
+    {
+        var row = new Grid { Margin = new(0, 0, 0, 6) };
+        foreach (var w in widths)
+            row.ColumnDefinitions.Add(new ColumnDefinition { Width = w > 0 ? new GridLength(w) : new GridLength(1, GridUnitType.Star) });
+        for (var i = 0; i < cells.Length; i++)
+        {
+            cells[i].Margin = new(0, cells[i].Margin.Top, 6, cells[i].Margin.Bottom);
+            cells[i].VerticalAlignment = VerticalAlignment.Top;
+            Grid.SetColumn(cells[i], i);
+            row.Children.Add(cells[i]);
+        }
+        return row;
+    }
 }

@@ -405,10 +405,45 @@ public partial class MainWindow : Window
     private DispatcherTimer? recordTimer;
 
     /// <summary>One row of the transcript list.</summary>
-    private sealed class Line
+    private sealed class Line(MainWindow window, Meeting meeting, Utterance utterance) : INotifyPropertyChanged
     {
-        public Utterance Utterance => throw new NotImplementedException();
-        public void Refresh() => throw new NotImplementedException();
-        public void SetPlaying(bool playing) => throw new NotImplementedException();
+        /// <summary>One colour per speaker, taken in turn by speaker id.</summary>
+        private static readonly Brush[] Colors = [.. new[] { "#2F6BFF", "#C2410C", "#15803D", "#7C3AED", "#BE185D", "#0E7490" }
+            .Select(c => (Brush)new BrushConverter().ConvertFromString(c)!)];
+
+        public event PropertyChangedEventHandler? PropertyChanged;
+
+        public Utterance Utterance => utterance;
+        public string Time => Meeting.Clock(utterance.Start);
+        public string Who => meeting.SpeakerName(utterance.Speaker);
+        public Brush Color => Colors[utterance.Speaker % Colors.Length];
+        public string Lang => utterance.Language.ToUpperInvariant();
+        public bool Playing { get; private set; }
+
+        /// <summary>Set by the row's box when it loses focus; a changed text is marked edited and saved.</summary>
+        public string Text
+        {
+            get => utterance.Text;
+            set
+            {
+                if (value == utterance.Text) return;
+                utterance.Text = value;
+                utterance.Edited = true;
+                window.Changed();
+            }
+        }
+
+        /// <summary>After a speaker is renamed.</summary>
+        public void Refresh()
+        {
+            PropertyChanged?.Invoke(this, new(nameof(Who)));
+            PropertyChanged?.Invoke(this, new(nameof(Color)));
+        }
+
+        public void SetPlaying(bool playing)
+        {
+            Playing = playing;
+            PropertyChanged?.Invoke(this, new(nameof(Playing)));
+        }
     }
 }
