@@ -247,7 +247,6 @@ public static class En
         ("ยกเลิกแล้ว", "Cancelled"),
         ("ยังไม่ถอดเสียง", "Not transcribed"),
         ("ยังไม่ทราบ", "Unknown"),
-        ("ยังไม่มี requirement ในการประชุมที่เลือก", "The chosen meetings have no requirements yet"),
         ("ยังไม่มีการประชุม — กด \"อัดการประชุม\" หรือ \"นำเข้าไฟล์เสียง\"", "No meetings yet — press \"Record meeting\" or \"Import audio\""),
         ("ยังไม่มีการประชุมที่ถอดเสียงแล้ว", "No transcribed meetings yet"),
         ("ยังไม่มีสรุป — กด \"สรุปด้วย AI\" (ใช้ Claude กับ API key ของคุณ)", "No minutes yet — press \"Summarize with AI\" (Claude with your API key)"),

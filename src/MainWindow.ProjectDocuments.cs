@@ -285,12 +285,6 @@ public partial class MainWindow
     /// </summary>
     private async Task GenerateCasesAsync(string scope, List<(Meeting m, Requirement r)> register, Window owner)
     {
-        if (register.Count == 0)
-        {
-            Ui.Info(L.T("ยังไม่มี requirement ในการประชุมที่เลือก"), owner);
-            return;
-        }
-
         if (this.AiKey() is not { } key)
         {
             return;
