@@ -1,6 +1,7 @@
 using System.Security.Cryptography;
 using System.Text.Json;
 using IxveLix.Meetings;
+using IxveLix.Speech;
 using NAudio.Wave;
 
 namespace IxveLix;
@@ -92,11 +93,8 @@ static class Library
     public static string SaveAudio(Meeting m, int trackIndex, float[] samples16kMono)
     {
         var name = $"track{trackIndex}.wav";
-        using var wav = new MemoryStream();
-        using (var writer = new WaveFileWriter(wav, new WaveFormat(16000, 16, 1)))
-            writer.WriteSamples(samples16kMono, 0, samples16kMono.Length);
         Directory.CreateDirectory(Folder(m.Id));
-        Write(Path.Combine(Folder(m.Id), name), wav.ToArray());
+        Write(Path.Combine(Folder(m.Id), name), Audio.Wav(samples16kMono));
         return name;
     }
 

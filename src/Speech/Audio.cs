@@ -33,6 +33,15 @@ public static class Audio
         return samples[start..end];
     }
 
+    /// <summary>16 kHz mono 16-bit WAV: how a track is kept, played and sent to the cloud services.</summary>
+    public static byte[] Wav(float[] samples)
+    {
+        var stream = new MemoryStream();
+        using (var writer = new WaveFileWriter(stream, new WaveFormat(Rate, 16, 1)))
+            writer.WriteSamples(samples, 0, samples.Length);
+        return stream.ToArray();
+    }
+
     /// <summary>Any audio or video file as 16 kHz mono: WAV through NAudio, other formats through Windows Media Foundation.</summary>
     public static float[] Load(string path)
     {

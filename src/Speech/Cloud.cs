@@ -2,7 +2,6 @@ using System.Net;
 using System.Net.Http.Headers;
 using System.Text.Json;
 using System.Text.Json.Nodes;
-using NAudio.Wave;
 
 namespace IxveLix.Speech;
 
@@ -35,7 +34,7 @@ static class Cloud
         var key = Secret.Open(engine == SpeechEngine.ElevenLabs ? s.ElevenLabsKey : s.AzureKey)
             ?? throw new UserException(L.F("ใส่ API key ของ {0} ในหน้าตั้งค่าก่อน", Name(engine)));
 
-        var audio = new ByteArrayContent(Wav(samples));
+        var audio = new ByteArrayContent(Audio.Wav(samples));
         audio.Headers.ContentType = new MediaTypeHeaderValue("audio/wav");
         using var form = new MultipartFormDataContent();
         using var request = new HttpRequestMessage { Method = HttpMethod.Post, Content = form };
@@ -156,14 +155,5 @@ static class Cloud
         }
         catch (JsonException) { }
         return body;
-    }
-
-    /// <summary>16 kHz mono 16-bit WAV, as both services take it.</summary>
-    private static byte[] Wav(float[] samples)
-    {
-        var stream = new MemoryStream();
-        using (var writer = new WaveFileWriter(stream, new WaveFormat(16000, 16, 1)))
-            writer.WriteSamples(samples, 0, samples.Length);
-        return stream.ToArray();
     }
 }
