@@ -40,7 +40,8 @@ public partial class App : Application
         settings.Language = language;
         L.English = language == "en";
         var next = new IxveLix.MainWindow([]);
-        // Closing the old window saves its open meeting; while it records, the user may keep it.
+        // Closing the old window saves its open meeting and the settings, the new language with them;
+        // while it records, the user may keep it.
         old.Close();
         if (old.IsVisible)
         {
@@ -51,6 +52,5 @@ public partial class App : Application
         }
         Current.MainWindow = next;
         next.Show();
-        Settings.Save();
     }
 }
