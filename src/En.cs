@@ -12,6 +12,9 @@ using System.Windows.Media.Animation;
 /// </summary>
 public static class En
 {
+    /// <summary>Both tables, for <see cref="L"/>.</summary>
+    internal static IEnumerable<(string Th, string En)> Pairs => Activation.Concat(Main);
+
     /// <summary>
     /// Pairs for the activation and licence window, kept apart from the main window's pairs. The
     /// same rules apply: an exact Thai key, and matching {n} placeholders with their format parts.
@@ -24,9 +27,6 @@ public static class En
     /// instructions run together. "{0} computer(s)" keeps the argument bare, so the count is
     /// inserted as given with no plural logic.
     /// </summary>
-    /// <summary>Both tables, for <see cref="L"/>.</summary>
-    internal static IEnumerable<(string Th, string En)> Pairs => Activation.Concat(Main);
-
     private static readonly (string Th, string En)[] Activation = {
         ("เปิดใช้งานแล้ว — {0}", "Activated — {0}"),
         ("ทดลองใช้ — เหลือ {0} วัน", "Trial — {0} days left"),

@@ -162,6 +162,9 @@ public partial class MainWindow : Window
             live = null;
         }
         await KeepRecordingAsync(m, tracks);
+        SaveMeeting();
+        RefreshList();
+        ShowMeeting(m);
         await TranscribeAsync(m, tracks);
     }
 

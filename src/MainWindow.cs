@@ -119,7 +119,7 @@ public partial class MainWindow : Window
         var kind = Updater.Installed();
         // With no recognised install, the installer cannot be run in place, so the download page
         // is opened instead.
-        if (kind == InstallKind.None) { License.OpenUrl("https://vendor.example/software/meeting"); return; }       // portable copy
+        if (kind == InstallKind.None) { License.OpenUrl(License.BuyUrl); return; }       // portable copy
 
         if (!Ui.Confirm(L.F("อัปเดตเป็นเวอร์ชัน {0}?\n\nโปรแกรมจะปิดตัวเอง ติดตั้งเวอร์ชันใหม่ แล้วเปิดขึ้นมาใหม่",
                             update.Version) + (update.Notes.Length > 0 ? L.F("\n\nมีอะไรใหม่:\n{0}", update.Notes) : ""), this)) return;

@@ -13,7 +13,7 @@ public sealed class Settings
     public bool UseGpu { get; set; } = true;
     public string Glossary { get; set; } = "";
     /// <summary>0 = never delete the audio.</summary>
-    public int KeepAudioDays { get; set; }
+    public int KeepAudioDays { get; set; } = 90;
     /// <summary>Empty = the standard notice.</summary>
     public string ConsentText { get; set; } = "";
     /// <summary>Sealed by <see cref="Secret"/>, as are the other keys.</summary>

@@ -105,6 +105,22 @@ public class OdooTests
     }
 
     [Fact]
+    public void OnAThaiWindowsTheOdooDateAndThePromptDateKeepTheGregorianYear()
+    {
+        var before = System.Globalization.CultureInfo.CurrentCulture;
+        System.Globalization.CultureInfo.CurrentCulture = new("th-TH");
+        try
+        {
+            var m = Sample();
+            m.Started = new DateTime(2026, 6, 15, 12, 0, 0, DateTimeKind.Local);
+
+            Assert.StartsWith("2026-06-15", (string)OdooClient.Payload(m, 0, 0, false)["date"]!);
+            Assert.Contains("\nDate: 2026-06-15 ", IxveLix.Ai.Writer.Context(m, []));
+        }
+        finally { System.Globalization.CultureInfo.CurrentCulture = before; }
+    }
+
+    [Fact]
     public async Task RequirementsAreReadByCodeAndAnUnknownFitStaysUnknown()
     {
         using var odoo = new FakeOdoo(module: true);

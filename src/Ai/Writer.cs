@@ -113,7 +113,7 @@ internal sealed class Writer(string apiKey, string model)
     {
         StringBuilder b = new();
         b.AppendLine($"Meeting: {m.Title}");
-        b.AppendLine($"Date: {m.Started:yyyy-MM-dd (dddd) HH:mm}");
+        b.AppendLine(string.Create(CultureInfo.InvariantCulture, $"Date: {m.Started:yyyy-MM-dd (dddd) HH:mm}"));
         if (m.Customer.Length > 0) b.AppendLine($"Customer: {m.Customer}");
         if (m.Project.Length > 0) b.AppendLine($"Project: {m.Project}");
         if (m.Location.Length > 0) b.AppendLine($"Place: {m.Location}");

@@ -124,7 +124,7 @@ sealed class OdooClient : IDisposable
         var min = m.Minutes ?? new Minutes();
         return new JsonObject {
             ["version"] = 1, ["external_id"] = m.Id, ["name"] = m.Title,
-            ["date"] = m.Started.ToUniversalTime().ToString("yyyy-MM-dd HH:mm:ss"),
+            ["date"] = m.Started.ToUniversalTime().ToString("yyyy-MM-dd HH:mm:ss", System.Globalization.CultureInfo.InvariantCulture),
             ["duration"] = Math.Round(m.Seconds / 60d, 1), ["kind"] = Snake(m.Kind),
             ["project_id"] = project > 0 ? project : null, ["partner_id"] = partner > 0 ? partner : null,
             ["location"] = m.Location, ["language"] = min.Language,
