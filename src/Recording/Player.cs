@@ -10,6 +10,7 @@ internal sealed class Player : IDisposable
 {
     private readonly List<WaveStream> readers = new();
     private readonly MixingSampleProvider mixer;
+    private readonly List<ISampleProvider> inputs = new();
     private readonly WaveOutEvent output = new();
     public double Seconds { get; }
     public bool Playing => output.PlaybackState == PlaybackState.Playing;
@@ -19,7 +20,7 @@ internal sealed class Player : IDisposable
         MediaFoundationApi.Startup();
         foreach (var t in tracks)
             readers.Add(new StreamMediaFoundationReader(new MemoryStream(t)));
-        // At least one track is required, since Position reads the first reader.
+        // At least one track is required, since Position reads the readers.
         if (readers.Count == 0) throw new InvalidOperationException("no audio");
 
         // Every input is converted to 48 kHz stereo float because the mixer requires one common
@@ -34,6 +35,7 @@ internal sealed class Player : IDisposable
             if (p.WaveFormat.Channels == 1) p = new MonoToStereoSampleProvider(p);
             if (p.WaveFormat.SampleRate != format.SampleRate)
                 p = new WdlResamplingSampleProvider(p, format.SampleRate);
+            inputs.Add(p);
             mixer.AddMixerInput(p);
         }
         Seconds = readers.Max(r => r.TotalTime.TotalSeconds);
@@ -42,12 +44,16 @@ internal sealed class Player : IDisposable
 
     public double Position
     {
-        // Position is read from the first track; all readers are moved together when it is set.
-        get => readers[0].CurrentTime.TotalSeconds;
+        // Position is read from the furthest track, since a shorter one stops at its end; all
+        // readers are moved together when it is set, and the mixer, which drops an input that has
+        // ended, takes every track back.
+        get => readers.Max(r => r.CurrentTime.TotalSeconds);
         set
         {
             foreach (var r in readers)
                 r.CurrentTime = TimeSpan.FromSeconds(Math.Clamp(value, 0, r.TotalTime.TotalSeconds));
+            mixer.RemoveAllMixerInputs();
+            foreach (var p in inputs) mixer.AddMixerInput(p);
         }
     }
 
