@@ -40,6 +40,9 @@ public class TranscriptionTests
         Assert.NotEqual(us.Id, them.Id);
         Assert.Equal((0, Side.Us), (us.Track, us.Side));
         Assert.Equal((1, Side.Customer), (them.Track, them.Side));
+        // A number may start with twenty, and repeated digits are no stutter.
+        Assert.Equal("งบ 25,000,000 บาท", Transcriber.Clean("งบยี่สิบห้าล้านบาท"));
+        Assert.Equal("10000 baht", Transcriber.Clean("10000 baht"));
     }
 
     [Fact]

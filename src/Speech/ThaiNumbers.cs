@@ -58,8 +58,8 @@ static class ThaiNumbers
             // "สอง".
             if (d.Word != null && digit < 0)
             {
-                // "เอ็ด"/"ยี่" ขึ้นต้นจำนวนไม่ได้ ต้องตามหลังตัวเลขอื่น
-                if (!sawUnit && d.Word is "เอ็ด" or "ยี่") return false;
+                // "เอ็ด" ขึ้นต้นจำนวนไม่ได้ ต้องตามหลังตัวเลขอื่น ("ยี่" ขึ้นต้นได้ เช่น "ยี่สิบห้า")
+                if (!sawUnit && d.Word is "เอ็ด") return false;
                 digit = d.Digit;
                 i += d.Word.Length;
                 sawUnit = true;

@@ -205,8 +205,9 @@ internal static class Transcriber
         // long real sentence that happens to contain "subscribe" is kept.
         if (Invented.Any(p => lower.Contains(p) && lower.Length < p.Length + 25)) return "";
 
-        // Collapse stutters such as "แอร์ แอร์ แอร์ แอร์".
-        t = System.Text.RegularExpressions.Regex.Replace(t, @"(\S{1,30}?)(?:\s*\1){3,}", "$1");
+        // Collapse stutters such as "แอร์ แอร์ แอร์ แอร์". A repeat that starts with a digit is part
+        // of a number, so "10000" stays.
+        t = System.Text.RegularExpressions.Regex.Replace(t, @"(?!\d)(\S{1,30}?)(?:\s*\1){3,}", "$1");
         return t.Trim();
     }
 
