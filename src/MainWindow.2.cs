@@ -161,16 +161,16 @@ public partial class MainWindow : Window
             if (live != null) await live.DisposeAsync();
             live = null;
         }
-        await KeepRecordingAsync(m, tracks);
+        if (!await KeepRecordingAsync(m, tracks)) return;
         SaveMeeting();
         RefreshList();
         ShowMeeting(m);
         await TranscribeAsync(m, tracks);
     }
 
-    private async Task KeepRecordingAsync(Meeting m, List<AudioTrack> tracks)
+    private async Task<bool> KeepRecordingAsync(Meeting m, List<AudioTrack> tracks)
     {
-        await RunAsync(L.T("กำลังเก็บไฟล์เสียง…"), async (ct, p) =>
+        return await RunAsync(L.T("กำลังเก็บไฟล์เสียง…"), async (ct, p) =>
         {
             // Only the first track (the microphone) is always kept; any later track whose RMS is
             // at or below 0.0005 counts as silence and is dropped. At least one track is always
@@ -227,7 +227,7 @@ public partial class MainWindow : Window
             var max = tracks.Max(t => t.Samples.Length) / 16000.0;
             if (Ui.Confirm(L.F("พบการอัดที่ไม่ได้หยุดตามปกติ: \"{0}\" ({1})\n\nเก็บไฟล์เสียงนี้และถอดเสียงตอนนี้?", m.Title, Meeting.Clock(max)), this, MessageBoxImage.Question))
             {
-                await KeepRecordingAsync(m, tracks);
+                if (!await KeepRecordingAsync(m, tracks)) continue;
                 RefreshList();
                 ShowMeeting(m);
                 await TranscribeAsync(m, tracks);
@@ -271,7 +271,7 @@ public partial class MainWindow : Window
         }))
             return;
         Library.Save(m);
-        await KeepRecordingAsync(m, tracks);
+        if (!await KeepRecordingAsync(m, tracks)) return;
         RefreshList();
         ShowMeeting(m);
         await TranscribeAsync(m, tracks);

@@ -248,6 +248,9 @@ public partial class MainWindow
             var timer = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(400) };
             timer.Tick += (_, _) => { timer.Stop(); _ = Find(c, find, found); };
             find.TextChanged += (_, _) => { timer.Stop(); timer.Start(); };
+            // A search still waiting when the dialog closes is dropped, since the client goes on to
+            // send or is disposed.
+            w.Closed += (_, _) => timer.Stop();
             var tasks = new System.Windows.Controls.CheckBox
             {
                 Content = L.F("สร้างงาน (task) ในโปรเจกต์จากงานที่ต้องทำ {0} รายการ", m.Minutes.Actions.Count),

@@ -319,8 +319,10 @@ public partial class MainWindow : Window
         // While a transcription, summary or recording is running, switching meetings is refused,
         // so work is not attached to the wrong meeting.
         if (Busy) return;
-        // Pending edits to the current meeting are saved before the next one replaces it.
+        // Pending edits to the current meeting are saved before the next one replaces it; when the
+        // save fails the meeting stays open, so its edits are retried.
         SaveMeeting();
+        if (dirty) return;
         try   { ShowMeeting(Library.Load(id)); }
         catch (Exception ex) { Ui.Warn(ex, this); }
     }

@@ -230,6 +230,8 @@ static class SettingsDialog
             cts?.Cancel();
             w.Close();
         }));
+        // Closing the window by its close button stops a running download too.
+        w.Closed += (_, _) => cts?.Cancel();
         w.ShowDialog();
 
         void Section(string text) =>
