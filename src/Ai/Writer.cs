@@ -234,7 +234,8 @@ internal sealed class Writer(string apiKey, string model)
             """, ins + content.ToString(), FixSchema, 64000, null, ct);
 
         List<(int, string)> fixes = [];
-        JsonElement items = JsonDocument.Parse(json).RootElement.GetProperty("fixes");
+        using JsonDocument doc = JsonDocument.Parse(json);
+        JsonElement items = doc.RootElement.GetProperty("fixes");
         foreach (JsonElement f in items.EnumerateArray())
         {
             int line = f.GetProperty("line").GetInt32();
@@ -258,7 +259,8 @@ internal sealed class Writer(string apiKey, string model)
                 (language == "en" ? "English" : "Thai, keeping Odoo menu names in English")}.
             """;
         string json = await JsonAsync(instructions, b.ToString(), TestSchema, 64000, null, ct);
-        JsonElement d = JsonDocument.Parse(json).RootElement;
+        using JsonDocument doc = JsonDocument.Parse(json);
+        JsonElement d = doc.RootElement;
         d = d.GetProperty("cases");
         return d.EnumerateArray().Select(c => new TestCase(
             c.GetProperty("code").GetString() ?? "",
